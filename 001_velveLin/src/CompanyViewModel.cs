@@ -61,10 +61,12 @@ namespace velveLin
 			try
 			{
 				Syncing = true;
+				Error = null;
 				await Sync1.SyncReportsAsync(FileName);
 			}
 			catch (Exception exception)
 			{
+				Error = exception.Message;
 				exception.ShowError($"Failed to sync {Name}", Logger);
 			}
 			finally

@@ -19,11 +19,15 @@ namespace velveLin
         private readonly IHttpClientFactory _clientFactory;
         private readonly QBSessionManagerClass _sessionManager;
 
-        private const string DesktopConnectUrl =
-            "https://reports-api.example/api/DesktopConnect?code=YOUR_FUNCTION_KEY";
+        // VELVELIN_DASHBOARD_URL, when set, points both URLs at another server, such as the stand-in.
+        private static readonly string DashboardUrl =
+            Environment.GetEnvironmentVariable("VELVELIN_DASHBOARD_URL") ?? "https://reports-api.example";
 
-        private const string DesktopUpdateUrl =
-            "https://reports-api.example/api/DesktopUpdate?code=YOUR_FUNCTION_KEY";
+        private static readonly string DesktopConnectUrl =
+            DashboardUrl + "/api/DesktopConnect?code=YOUR_FUNCTION_KEY";
+
+        private static readonly string DesktopUpdateUrl =
+            DashboardUrl + "/api/DesktopUpdate?code=YOUR_FUNCTION_KEY";
 
         public Sync(ILogger<Sync> logger, IHttpClientFactory clientFactory)
         {
