@@ -41,7 +41,12 @@ namespace Interop.QBFC13
 		string _appName;
 		CompanyFile _companyFile;
 
-		public void OpenConnection2(string appId, string appName, ENConnectionType connectionType) => _appName = appName;
+		public void OpenConnection2(string appId, string appName, ENConnectionType connectionType)
+		{
+			if (_appName != null)
+				throw new InvalidOperationException("A connection is already open.");
+			_appName = appName;
+		}
 
 		/// <summary>
 		/// Throws, as the host refuses, when no connection is open or the file is missing or unreadable.
