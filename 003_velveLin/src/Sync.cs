@@ -42,9 +42,10 @@ namespace velveLin
         /// </summary>
         public string GetCompanyName(string quickBooksFile)
         {
+            // Started before the try, since a session that fails to start leaves nothing to end.
+            _sessionManager.StartSession(quickBooksFile, _logger);
             try
             {
-                _sessionManager.StartSession(quickBooksFile, _logger);
                 return GetCompany(_sessionManager).CompanyName.GetValue();
             }
             finally
@@ -59,10 +60,9 @@ namespace velveLin
         {
             // A fresh manager per sync keeps this session apart from the one GetCompanyName uses.
             var sessionManager = new QBSessionManagerClass();
+            sessionManager.StartSession(quickBooksFile, _logger);
             try
             {
-                sessionManager.StartSession(quickBooksFile, _logger);
-
                 _logger.LogDebug("Getting company");
                 var company = GetCompany(sessionManager);
 
@@ -84,6 +84,7 @@ namespace velveLin
                 var response = await _clientFactory.CreateClient()
                     .PostAsync(DesktopConnectUrl,
                         new StringContent(JsonConvert.SerializeObject(dto)));
+                response.EnsureSuccessStatusCode();
 
                 // The server's reply replaces the local dto and supplies the account fields and
                 // report periods to fetch.
@@ -108,8 +109,8 @@ namespace velveLin
                 dto.AccountFields.Clear();
 
                 _logger.LogDebug("Sending updates");
-                await _clientFactory.CreateClient().PostAsync(DesktopUpdateUrl,
-                    new StringContent(JsonConvert.SerializeObject(dto)));
+                (await _clientFactory.CreateClient().PostAsync(DesktopUpdateUrl,
+                    new StringContent(JsonConvert.SerializeObject(dto)))).EnsureSuccessStatusCode();
             }
             finally
             {

@@ -46,7 +46,16 @@ namespace velveLin
                 ENConnectionType.ctLocalQBD);
             // Opens the file in whatever mode the company software currently allows, single or
             // multi user.
-            sessionManager.BeginSession(quickBooksFile, ENOpenMode.omDontCare);
+            try
+            {
+                sessionManager.BeginSession(quickBooksFile, ENOpenMode.omDontCare);
+            }
+            catch
+            {
+                // No session was begun, so EndSession must not run; the connection is closed here.
+                sessionManager.CloseConnection();
+                throw;
+            }
         }
 
         public static void EndSession(this QBSessionManagerClass sessionManager, ILogger logger)

@@ -59,7 +59,8 @@ namespace Interop.QBFC13
 				?? throw new InvalidDataException($"{quickBooksFile} is not a company file.");
 		}
 
-		public void EndSession() => _companyFile = null;
+		public void EndSession() =>
+			_companyFile = _companyFile != null ? null : throw new InvalidOperationException("No session is open.");
 
 		public void CloseConnection() => _appName = null;
 

@@ -54,7 +54,7 @@ namespace velveLin.Tests
 			using var connector = BuildConnector("{}");
 			var sync = connector.Services.GetRequiredService<Sync>();
 
-			Assert.ThrowsAny<Exception>(() => sync.GetCompanyName(Path.Combine(_folder, "missing.qbw")));
+			Assert.Throws<FileNotFoundException>(() => sync.GetCompanyName(Path.Combine(_folder, "missing.qbw")));
 			Assert.Equal("Acme", sync.GetCompanyName(WriteCompanyFile("Acme LLC")));
 		}
 
@@ -83,13 +83,17 @@ namespace velveLin.Tests
 		[InlineData("missing file")]
 		[InlineData("no Companies section")]
 		[InlineData("server error")]
+		[InlineData("update refused")]
+		[InlineData("missing file before a good one")]
 		public async Task AFailingScheduledSync_IsLogged_AndTheScheduleGoesOn(string failure)
 		{
 			_dashboard.Status = failure == "server error" ? HttpStatusCode.InternalServerError : HttpStatusCode.OK;
+			_dashboard.UpdateStatus = failure == "update refused" ? HttpStatusCode.NotFound : HttpStatusCode.OK;
 			using var connector = BuildConnector(failure switch
 			{
 				"missing file" => Settings(Path.Combine(_folder, "missing.qbw")),
 				"no Companies section" => "{}",
+				"missing file before a good one" => Settings(Path.Combine(_folder, "missing.qbw"), WriteCompanyFile("Acme LLC")),
 				_ => Settings(WriteCompanyFile("Acme LLC"))
 			});
 
@@ -97,7 +101,8 @@ namespace velveLin.Tests
 			await RunScheduledSyncAsync(connector);
 
 			Assert.Contains(_logs.Entries, entry => entry.Level == LogLevel.Error && entry.Message == "Error while getting data");
-			Assert.Empty(_dashboard.Updates);
+			// Only the good company after the failing one is sent.
+			Assert.Equal(failure == "missing file before a good one" ? 1 : 0, _dashboard.Updates.Count);
 		}
 
 		IHost BuildConnector(string settings)
@@ -120,8 +125,8 @@ namespace velveLin.Tests
 				.Invoke(worker, null);
 		}
 
-		static string Settings(string companyFile) =>
-			JsonConvert.SerializeObject(new AppSettings { Companies = new[] { new Company { Name = "Acme", FileName = companyFile } } });
+		static string Settings(params string[] companyFiles) =>
+			JsonConvert.SerializeObject(new AppSettings { Companies = companyFiles.Select(file => new Company { Name = "Acme", FileName = file }).ToArray() });
 
 		string WriteCompanyFile(string legalName)
 		{
@@ -150,12 +155,13 @@ namespace velveLin.Tests
 		}
 
 		/// <summary>
-		/// Answers DesktopConnect with two account fields and two periods, and keeps each DesktopUpdate.
+		/// Answers DesktopConnect with two account fields and two periods, and keeps each DesktopUpdate it accepts.
 		/// </summary>
 		class Dashboard : HttpMessageHandler
 		{
 			public static readonly string[] AccountFields = { "Name", "AccountNumber" };
 			public HttpStatusCode Status = HttpStatusCode.OK;
+			public HttpStatusCode UpdateStatus = HttpStatusCode.OK;
 			public readonly List<DesktopConnectDto> Updates = new();
 
 			protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
@@ -163,8 +169,9 @@ namespace velveLin.Tests
 				var dto = JsonConvert.DeserializeObject<DesktopConnectDto>(await request.Content!.ReadAsStringAsync(token));
 				if (request.RequestUri!.AbsolutePath.EndsWith("/DesktopUpdate"))
 				{
-					Updates.Add(dto);
-					return new HttpResponseMessage(Status);
+					if (UpdateStatus == HttpStatusCode.OK)
+						Updates.Add(dto);
+					return new HttpResponseMessage(UpdateStatus);
 				}
 				dto.AccountFields.AddRange(AccountFields);
 				dto.ProfitAndLossReports.Add(new ProfitAndLossReportDto

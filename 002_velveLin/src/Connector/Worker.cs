@@ -32,9 +32,13 @@ namespace velveLin.Connector
         {
             while (!stoppingToken.IsCancellationRequested)
             {
-                // The earliest of all given schedules wins, so the one-minute debug schedule makes
-                // syncs run every minute.
+                // The earliest of all given schedules wins, so in a Debug build the one-minute debug
+                // schedule makes syncs run every minute; otherwise they run daily.
+#if DEBUG
                 var next = GetNextOccurance(DateHelpers.DailyCronExpression, DateHelpers.DebugCronExpression);
+#else
+                var next = GetNextOccurance(DateHelpers.DailyCronExpression);
+#endif
                 _logger.LogInformation("Next scheduled sync at {time}", next);
 
                 if (next.HasValue)
@@ -62,14 +66,21 @@ namespace velveLin.Connector
 
         private async Task SyncReportsAsync()
         {
-            // Any failure is logged and swallowed so the loop keeps running; one failing company
-            // skips every company after it in this run.
+            // Any failure is logged and swallowed so the loop keeps running; a failing company
+            // is logged on its own and the companies after it are still synced.
             try
             {
                 // Get returns null when the Companies section is missing, which ends up in the
                 // catch below.
                 foreach (var company in _config.GetSection("Companies").Get<Company[]>())
-                    await _sync.SyncReportsAsync(company.FileName);
+                    try
+                    {
+                        await _sync.SyncReportsAsync(company.FileName);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "Error while getting data");
+                    }
             }
             catch (Exception ex)
             {
