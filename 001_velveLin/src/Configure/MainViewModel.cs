@@ -145,8 +145,9 @@ namespace velveLin.Configure
 			if (File.Exists(SyncExtensions.UserConfigFile))
 			{
 				File.Delete(SyncExtensions.UserConfigFile);
-				// This fails if the per-user folder holds anything else.
-				Directory.Delete(SyncExtensions.UserStorage);
+				// The per-user folder is removed only when nothing else is left in it.
+				if (!Directory.EnumerateFileSystemEntries(SyncExtensions.UserStorage).Any())
+					Directory.Delete(SyncExtensions.UserStorage);
 			}
 		}
 

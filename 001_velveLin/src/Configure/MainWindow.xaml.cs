@@ -24,9 +24,9 @@ namespace velveLin.Configure
 			catch (Exception exception)
 			{
 				// Resolving the view model runs its constructor, which reads and writes settings,
-				// so load errors surface here and close the window.
+				// so load errors surface here and close the window once it has been shown.
 				exception.ShowError("Failed to load", ((App) Application.Current)._serviceProvider.GetService<ILogger<App>>());
-				Close();
+				Dispatcher.BeginInvoke(new Action(Close));
 			}
 		}
 
