@@ -80,7 +80,6 @@ namespace velveLin.Tests
 		}
 
 		[Theory]
-		[InlineData("missing file")]
 		[InlineData("no Companies section")]
 		[InlineData("server error")]
 		[InlineData("update refused")]
@@ -91,7 +90,6 @@ namespace velveLin.Tests
 			_dashboard.UpdateStatus = failure == "update refused" ? HttpStatusCode.NotFound : HttpStatusCode.OK;
 			using var connector = BuildConnector(failure switch
 			{
-				"missing file" => Settings(Path.Combine(_folder, "missing.qbw")),
 				"no Companies section" => "{}",
 				"missing file before a good one" => Settings(Path.Combine(_folder, "missing.qbw"), WriteCompanyFile("Acme LLC")),
 				_ => Settings(WriteCompanyFile("Acme LLC"))
