@@ -18,7 +18,7 @@ namespace velveLin
 
 		public CompanyViewModel(Sync sync, ILogger logger)
 		{
-			Sync1 = sync;
+			SyncService = sync;
 			Logger = logger;
 		}
 
@@ -62,7 +62,7 @@ namespace velveLin
 			{
 				Syncing = true;
 				Error = null;
-				await Sync1.SyncReportsAsync(FileName);
+				await SyncService.SyncReportsAsync(FileName);
 			}
 			catch (Exception exception)
 			{
@@ -75,7 +75,7 @@ namespace velveLin
 			}
 		}, () => Connected && !Syncing);
 
-		public Sync Sync1 { get; }
+		public Sync SyncService { get; }
 		public ILogger Logger { get; }
 	}
 }

@@ -122,10 +122,10 @@ namespace velveLin.Configure
 						if (line.StartsWith("DATAFILE"))
 						{
 							// Skips the 9 characters of the "DATAFILE=" prefix.
-							var file1 = line.Substring(9);
+							var dataFile = line.Substring(9);
 							// If the recorded file is gone, its path is returned as the folder
 							// anyway.
-							return File.Exists(file1) ? Path.GetDirectoryName(file1) : file1;
+							return File.Exists(dataFile) ? Path.GetDirectoryName(dataFile) : dataFile;
 						}
 					}
 				}
