@@ -13,11 +13,9 @@ namespace velveLin
         {
             get
             {
-                var date = DateTime.Today;
-                date = date.AddYears(-4);
                 // Steps back to day 1 of the month four years ago, e.g. 15 May 2024 gives 1 May
                 // 2020.
-                return date.AddDays(-DateTime.Today.Day + 1);
+                return DateTime.Today.AddYears(-4).AddDays(-DateTime.Today.Day + 1);
             }
         }
 
@@ -41,8 +39,7 @@ namespace velveLin
         {
             get
             {
-                var date = DateTime.Today;
-                return date.AddDays(-DateTime.Today.Day + 1);
+                return DateTime.Today.AddDays(-DateTime.Today.Day + 1);
             }
         }
 
@@ -50,9 +47,8 @@ namespace velveLin
         {
             get
             {
-                var date = DateTime.Today;
                 // DayOfWeek counts from Sunday as 0, so weeks here start on Sunday.
-                return date.AddDays(-(int)DateTime.Today.DayOfWeek);
+                return DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek);
             }
         }
 
